@@ -679,8 +679,7 @@ namespace LorleVik.Packages
 
             if (File.Exists(existingUserSetup))
             {
-                // The existing file is split on "\r\n" only, so a file with bare '\n' endings is
-                // treated as one line.
+                // The existing file is split on "\r\n" and on bare '\n' endings alike.
                 toWrite.Append(File.ReadAllText(existingUserSetup));
             }
 
@@ -703,7 +702,7 @@ namespace LorleVik.Packages
 
             if (toWrite.Length > 0)
             {
-                string[] splitModifyLines = toWrite.ToString().Split(new string[] { "\r\n" }, System.StringSplitOptions.None);
+                string[] splitModifyLines = toWrite.ToString().Split(new string[] { "\r\n", "\n" }, System.StringSplitOptions.None);
 
                 toWrite.Remove(0, toWrite.Length);
 
@@ -794,7 +793,7 @@ namespace LorleVik.Packages
             {
                 string renderEngineOnly = existingEnvFile.ToString();
                 // Empty lines are dropped from the rewritten file.
-                string[] splitEnv = renderEngineOnly.Split(new string[] { "\r\n" }, System.StringSplitOptions.RemoveEmptyEntries);
+                string[] splitEnv = renderEngineOnly.Split(new string[] { "\r\n", "\n" }, System.StringSplitOptions.RemoveEmptyEntries);
 
                 existingEnvFile.Remove(0, existingEnvFile.Length);
                 foreach (string line in splitEnv)

@@ -366,9 +366,9 @@ namespace LorleVik.Packages
                 string[] pluginKeyWords = {"_CryMesh_", "_CryTIFF_" };
                 foreach (var pluginKeyWord in pluginKeyWords)
                 {
-                    // Builds names such as "XNormal_3_17_5_CryMesh_64.dll". A plugin missing from
-                    // ToolsPath is skipped, not treated as an error.
-                    string fn = installedPackage.package + "_" + fixedVersion + pluginKeyWord + bit + this.Extension;
+                    // Builds names such as "xNormal_3_17_5_CryMesh_64.dll" from the prefix that found
+                    // them. A plugin missing from ToolsPath is skipped, not treated as an error.
+                    string fn = this.PluginPreFix + fixedVersion + pluginKeyWord + bit + this.Extension;
 
                     string full = System.IO.Path.Combine(ToolsPath, fn);
                     if (System.IO.File.Exists(full))
