@@ -12,7 +12,7 @@ namespace LorleVik.GUI
     {
         private TextBox m_rootPath = new TextBox();
         private CheckedListBox m_installs = new CheckedListBox();
-        private Button m_uninstall = new Button();
+        private Button m_uninstall;
         private Label m_status = new Label();
         private ProgressBar m_progress = new ProgressBar();
         private List<VersionEntry> m_versions = new List<VersionEntry>();
@@ -37,7 +37,7 @@ namespace LorleVik.GUI
             Controls.AddRange(new Control[] { m_rootPath, m_installs, m_status, m_progress });
             AddButton("Set root", 420, 10, SetRootClicked);
             AddButton("Install", 10, 350, InstallClicked);
-            AddButton("Uninstall", 110, 350, UninstallClicked, m_uninstall);
+            m_uninstall = AddButton("Uninstall", 110, 350, UninstallClicked);
             AddButton("View log", 410, 350, delegate { Logger.GetLogger().ViewLog(); });
             FormClosed += delegate { Logger.GetLogger().WriteLogs(string.Empty); };
 
@@ -48,13 +48,14 @@ namespace LorleVik.GUI
             RefreshInstalls();
         }
 
-        private void AddButton(string text, int x, int y, EventHandler click, Button button = null)
+        private Button AddButton(string text, int x, int y, EventHandler click)
         {
-            button = button ?? new Button();
+            Button button = new Button();
             button.Text = text;
             button.SetBounds(x, y, 90, 28);
             button.Click += click;
             Controls.Add(button);
+            return button;
         }
 
         public void SetPackage(string package)
