@@ -37,6 +37,7 @@ namespace LorleVik.Tests
             Machine.Click(window, "Install");
             Assert.Contains("Autodesk Maya 2012 64bit - installed", rows.Items.Cast<string>());
             Assert.Equal("Adobe Photoshop CS6 64bit (sdk 60.0)", rows.Items[photoshop]);
+            Assert.Equal(4, rows.CheckedItems.Count);
             Assert.DoesNotContain(Machine.Files(machine + "/apps"), f => f.StartsWith("Photoshop"));
             Assert.Equal(6, Machine.Files(machine + "/apps").Length);
             Assert.Contains("MAYA_SCRIPT_PATH=" + machine + "/build/Tools/melScript;", File.ReadAllLines(prefs + "/Maya.env"));
@@ -84,6 +85,38 @@ namespace LorleVik.Tests
                 Machine.Answer(form => Machine.Click(form, "Cancel"));
                 Assert.Equal(DialogResult.Cancel, new DetectedOpenPackages(versions).ShowDialog());
                 running.Kill();
+            }
+        }
+
+        [Fact]
+        public void EachOpenApplicationIsFoundWhileOtherProcessesComeAndGo()
+        {
+            string machine = Machine.Shared;
+            var plugins = PluginManager.GetPlugins();
+            var running = plugins.Select(plugin => machine + "/" + plugin.ProcessName).ToList();
+            running.ForEach(copy => Process.Start("cp", "/bin/sleep " + copy).WaitForExit());
+            var apps = running.Select(copy => Process.Start(copy, "30")).ToList();
+            bool churn = true;
+            var others = new Thread(() => { while (churn) { Process.Start("true").WaitForExit(); } });
+            others.Start();
+            Thread.Sleep(300);
+            try
+            {
+                for (int scan = 0; scan < 40; scan++)
+                {
+                    foreach (IPackageInstallerInterface plugin in plugins)
+                    {
+                        var open = new List<VersionEntry>();
+                        plugin.DetectOpenPackage(new List<VersionEntry> { new VersionEntry { package = plugin.PackageName } }, ref open);
+                        Assert.Single(open);
+                    }
+                }
+            }
+            finally
+            {
+                churn = false;
+                others.Join();
+                apps.ForEach(app => app.Kill());
             }
         }
 

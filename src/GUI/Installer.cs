@@ -127,6 +127,7 @@ namespace LorleVik.GUI
             {
                 int index = m_versions.IndexOf(entry);
                 m_installs.Items[index] = entry.package + " " + entry.text + (entry.success ? " - installed" : " - failed");
+                m_installs.SetItemChecked(index, true);
             }
             bool allWell = !Failed && selected.TrueForAll(entry => entry.success);
             MessageBox.Show(this, allWell ? "Installation completed successfully." : "Installation failed, see the log for details.", Text);

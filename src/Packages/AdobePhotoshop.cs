@@ -350,7 +350,7 @@ namespace LorleVik.Packages
             // Process names match without the ".exe" suffix, so "Photoshop" matches any running
             // version; every requested version of this package is reported as open, not just the
             // running one.
-            Process[] processes = Process.GetProcesses();
+            Process[] processes = Process.GetProcessesByName(ProcessName);
 
             // Check whether any of the versions to be installed are currently open
             foreach (Process process in processes)

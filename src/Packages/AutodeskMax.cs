@@ -352,7 +352,7 @@ namespace LorleVik.Packages
 
         public void DetectOpenPackage(List<VersionEntry> versions, ref List<VersionEntry> openVersions)
         {
-            Process[] processes = Process.GetProcesses();
+            Process[] processes = Process.GetProcessesByName(ProcessName);
 
             // Check whether any of the versions to be installed are currently open
             foreach (Process process in processes)

@@ -469,7 +469,7 @@ namespace LorleVik.Packages
         /// </summary>
         public void DetectOpenPackage(List<VersionEntry> versions, ref List<VersionEntry> openVersions)
         {
-            Process[] processlist = Process.GetProcesses();
+            Process[] processlist = Process.GetProcessesByName(ProcessName);
 
             foreach(Process theprocess in processlist)
             {

@@ -311,7 +311,7 @@ namespace LorleVik.Packages
 
         public void DetectOpenPackage(List<VersionEntry> versions, ref List<VersionEntry> openVersions)
         {
-            Process[] processes = Process.GetProcesses();
+            Process[] processes = Process.GetProcessesByName(ProcessName);
             foreach (Process p in processes)
             {
                 foreach (VersionEntry e in versions)

@@ -321,7 +321,7 @@ namespace LorleVik.Packages
         /// </summary>
         public void DetectOpenPackage(List<VersionEntry> versions, ref List<VersionEntry> openVersions)
         {
-            Process[] processlist = Process.GetProcesses();
+            Process[] processlist = Process.GetProcessesByName(ProcessName);
 
             foreach (Process instance in processlist)
             {
