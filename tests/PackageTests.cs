@@ -34,9 +34,20 @@ namespace LorleVik.Tests
             {
                 driver.Item1(2);
                 Assert.True(File.Exists(driver.Item3), driver.Item3);
+                string[] patched = { Machine.Home + "/maya/2012-x64/Maya.env", Machine.Home + "/maya/2012-x64/scripts/userSetup.mel" };
+                if (driver.Item2 == "Autodesk Maya")
+                {
+                    // The user deleted the patched files after the install.
+                    Array.ForEach(patched, File.Delete);
+                }
                 driver.Item1(3);
                 Assert.False(File.Exists(driver.Item3), driver.Item3);
                 Assert.Empty(Logger.GetLogger().InstalledFiles(driver.Item2));
+                if (driver.Item2 == "Autodesk Maya")
+                {
+                    Assert.Empty(Logger.GetLogger().PatchedFiles(driver.Item2));
+                    Assert.DoesNotContain(patched, File.Exists);
+                }
 
                 Logger.GetLogger().LogString.Clear();
                 driver.Item1(0);

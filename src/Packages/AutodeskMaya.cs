@@ -300,7 +300,8 @@ namespace LorleVik.Packages
                         foundVariable = true;
                         continue;
                     }
-                    string[] lines = File.ReadAllLines(patch.filename);
+                    // A file the user deleted holds no path, so it counts as already gone below.
+                    string[] lines = File.Exists(patch.filename) ? File.ReadAllLines(patch.filename) : new string[0];
                     StringBuilder sb = new StringBuilder();
                     bool found = false;
                     foreach (string line in lines)
@@ -315,11 +316,11 @@ namespace LorleVik.Packages
                             // entry with its separator is removed.
                             string nextString = patch.value + ';';
                             // A line without the value is kept as is; a line that has it is
-                            // written once with every copy removed. A key line without the value
-                            // is still appended a second time below.
+                            // written once with every copy removed.
                             if (!line.Contains(nextString))
                             {
                                 sb.AppendLine(line);
+                                continue;
                             }
 
                             string output = line;
@@ -365,6 +366,12 @@ namespace LorleVik.Packages
                     {
                         if (patch.key != key)
                         {
+                            continue;
+                        }
+                        // A userSetup.mel the user deleted has no block left to cut.
+                        if (!File.Exists(patch.filename))
+                        {
+                            Logger.GetLogger().RemoveInstallIniEntry(PackageName, patch);
                             continue;
                         }
                         // The stored value is the line count from install; it must parse as an int
