@@ -104,8 +104,8 @@ namespace LorleVik
                 {
                     string data = line.Substring("Patch=".Length);
                     // A Patch line must hold at least three '~'-separated fields, or indexing
-                    // throws; a '~' inside a value would shift the fields.
-                    string[] parts = data.Split('~');
+                    // throws; the value, last, keeps any '~' of its own.
+                    string[] parts = data.Split(new char[] { '~' }, 3);
                     Patches p = new Patches();
                     p.filename = parts[0];
                     p.key = parts[1];
@@ -267,6 +267,7 @@ namespace LorleVik
                 MailAddress fromAddress = new MailAddress(Environment.UserName + "@mail.example", Environment.UserName, System.Text.Encoding.UTF8);
                 MailAddress toAddress = new MailAddress(to);
                 MailMessage message;
+                using (client)
                 using (message = new MailMessage(fromAddress, toAddress))
                 {
                     message.Body = "Please find attached the LorleVik log and the resultant _install.ini" + Environment.NewLine + Environment.NewLine +
@@ -334,6 +335,7 @@ namespace LorleVik
             Process process = new Process();
             process.StartInfo.FileName = Path.Combine(m_ixriDexAppDataPath, "LorleVik.log");
             process.Start();
+            process.Dispose();
         }
     }
 }

@@ -60,6 +60,7 @@ namespace LorleVik
             string[] values = vellazoKey.GetValueNames();
             if (values == null)
             {
+                vellazoKey.Close();
                 Logger.GetLogger().AddLogMessage("Failed to get a list of sub keys for '" + m_vellazoSettings + "' in the CurrentUser's registry.");
                 return false;
             }
@@ -70,8 +71,10 @@ namespace LorleVik
                     continue;
                 }
                 value = (string)vellazoKey.GetValue(valKey);
+                vellazoKey.Close();
                 return true;
             }
+            vellazoKey.Close();
             Logger.GetLogger().AddLogMessage("Failed to find build root key '" + key + "' in '" + m_vellazoSettings + "' in the CurrentUser's registry.");
             return false;
         }
@@ -97,6 +100,7 @@ namespace LorleVik
             if (vellazoKey != null)
             {
                 vellazoKey.SetValue("ENG_RootPath", root);
+                vellazoKey.Close();
             }
         }
 

@@ -169,6 +169,7 @@ namespace LorleVik.Packages
             // A Wow6432Node key exists only on 64-bit Windows, so its presence is the OS-bitness
             // test.
             bool is64OSPlatform = (key != null);
+            key?.Close();
 
             foreach (string registryKeyPath in registryKeyPaths)
             {
@@ -176,6 +177,7 @@ namespace LorleVik.Packages
                 if (regKey != null)
                 {
                     string[] subKeys = regKey.GetSubKeyNames();
+                    regKey.Close();
                     foreach (string verKey in subKeys)
                     {
                         // This is the software section
@@ -183,6 +185,7 @@ namespace LorleVik.Packages
                         if (appKey != null)
                         {
                             string installLoc = (string)appKey.GetValue("ApplicationPath");
+                            appKey.Close();
                             // Directory.Exists returns false for a null path, so subkeys without
                             // ApplicationPath are skipped.
                             if (System.IO.Directory.Exists(installLoc))
@@ -223,6 +226,7 @@ namespace LorleVik.Packages
             for (int versionIndex = 0; versionIndex < versions.Count; versionIndex++)
             {
                 VersionEntry installedVersion = versions[versionIndex];
+                bool versionFailed = false;
 
                 // Compatibility here checks only package and platform, not version, so every
                 // supported plugin of the same bitness is copied into every matching install; with
@@ -239,13 +243,14 @@ namespace LorleVik.Packages
                         if (this.Copy(installedVersion, supportedVersion) == false)
                         {
                             failed = true;
+                            versionFailed = true;
                             // success is set on the entry in the caller's list, so the result is
                             // visible after the call.
                             installedVersion.success = false;
                         }
                         else
                         {
-                            installedVersion.success = true;
+                            installedVersion.success = !versionFailed;
                         }
 
                         if (view != null)
@@ -357,11 +362,9 @@ namespace LorleVik.Packages
             {
                 foreach (VersionEntry version in versions)
                 {
-                    if (version.package == PackageName && process.ProcessName == ProcessName)
+                    if (version.package == PackageName && process.ProcessName == ProcessName && !openVersions.Contains(version))
                     {
                         openVersions.Add(version);
-                        // The break stops after the first matching version for each process.
-                        break;
                     }
                 }
             }

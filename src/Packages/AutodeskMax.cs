@@ -157,6 +157,7 @@ namespace LorleVik.Packages
 
             RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\Wow6432Node");
             bool is64OSPlatform = (key != null);
+            key?.Close();
 
             foreach (string registryKeyPath in registryKeyPaths)
             {
@@ -164,6 +165,7 @@ namespace LorleVik.Packages
                 if (regKey != null)
                 {
                     string[] subKeys = regKey.GetSubKeyNames();
+                    regKey.Close();
                     foreach (string verKey in subKeys)
                     {
                         // A version key may keep its install data in the "MAX-1:409" subkey; if it
@@ -183,6 +185,7 @@ namespace LorleVik.Packages
                             {
                                 installLoc = (string)appKey.GetValue("Location");
                             }
+                            appKey.Close();
                             if (installLoc != null && Directory.Exists(installLoc) == true)
                             {
                                 VersionEntry entry = new VersionEntry();
@@ -221,6 +224,7 @@ namespace LorleVik.Packages
             for (int versionIndex = 0; versionIndex < versions.Count; versionIndex++)
             {
                 VersionEntry installedVersion = versions[versionIndex];
+                bool versionFailed = false;
 
                 // Here CheckCompatibleVersion also compares versions, so each install gets only
                 // plugins built for its own release.
@@ -238,11 +242,12 @@ namespace LorleVik.Packages
                         if (this.Copy(installedVersion, supportedVersion) == false)
                         {
                             failed = true;
+                            versionFailed = true;
                             installedVersion.success = false;
                         }
                         else
                         {
-                            installedVersion.success = true;
+                            installedVersion.success = !versionFailed;
                         }
 
                         if (view != null)
@@ -360,11 +365,10 @@ namespace LorleVik.Packages
                 foreach (VersionEntry version in versions)
                 {
                     // Any running 3dsmax process marks all requested versions of this package as
-                    // open, whichever release is actually running.
-                    if (version.package == PackageName && process.ProcessName == ProcessName)
+                    // open, once each, whichever release is actually running.
+                    if (version.package == PackageName && process.ProcessName == ProcessName && !openVersions.Contains(version))
                     {
                         openVersions.Add(version);
-                        break;
                     }
                 }
             }

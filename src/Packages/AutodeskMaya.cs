@@ -140,6 +140,7 @@ namespace LorleVik.Packages
             // Without a Wow6432Node key the machine is taken as 32-bit only, so every install is
             // reported 32-bit.
             bool       supportsDifPaths  = (stringKeyWow != null);
+            stringKeyWow?.Close();
 
             foreach(string stringKey in stringKeys)
             {
@@ -150,6 +151,7 @@ namespace LorleVik.Packages
                 }
 
                 string[] versionList = productKey.GetSubKeyNames();
+                productKey.Close();
                 foreach(string version in versionList)
                 {
                     RegistryKey installKey = Registry.LocalMachine.OpenSubKey(stringKey + "\\" + version + "\\Setup\\InstallPath");
@@ -159,6 +161,7 @@ namespace LorleVik.Packages
                     }
 
                     string location = (string)installKey.GetValue("MAYA_INSTALL_LOCATION");
+                    installKey.Close();
                     if (location == null || !System.IO.Directory.Exists(location))
                     {
                         continue;
@@ -200,6 +203,7 @@ namespace LorleVik.Packages
             for (int i = 0; i < versions.Count; i++)
             {
                 VersionEntry    installedPackage = versions[i];
+                bool            versionFailed = false;
                 foreach (VersionEntry supportedPackage in m_supportedVersions)
                 {
                     if (CheckCompatibleVersion(installedPackage, supportedPackage))
@@ -211,13 +215,13 @@ namespace LorleVik.Packages
                         if (!Install(installedPackage, supportedPackage))
                         {
                             failed = true;
-                            // The success flag is written onto the shared entry, so a later match
-                            // for the same version overwrites an earlier result.
+                            versionFailed = true;
                             installedPackage.success = false;
                         }
                         else
                         {
-                            installedPackage.success = true;
+                            // A later match does not hide an earlier failure for the same version.
+                            installedPackage.success = !versionFailed;
                         }
                         if (view != null)
                         {
@@ -471,8 +475,8 @@ namespace LorleVik.Packages
         }
 
         /// <summary>
-        /// Adds, per running Maya process, the first detected entry of this package, so the same
-        /// entry appears once for every open Maya instance.
+        /// Any running Maya process marks every detected entry of this package as open, once each,
+        /// because a process cannot be tied to one version here.
         /// </summary>
         public void DetectOpenPackage(List<VersionEntry> versions, ref List<VersionEntry> openVersions)
         {
@@ -486,12 +490,11 @@ namespace LorleVik.Packages
                     {
                         continue;
                     }
-                    if (theprocess.ProcessName != ProcessName)
+                    if (theprocess.ProcessName != ProcessName || openVersions.Contains(entry))
                     {
                         continue;
                     }
                     openVersions.Add(entry);
-                    break;
                 }
             }
         }

@@ -142,6 +142,7 @@ namespace LorleVik.Packages
             // worked out below.
             RegistryKey wowRoot = Registry.LocalMachine.OpenSubKey("Software\\Wow6432Node");
             bool isWowAvailable = wowRoot != null;
+            wowRoot?.Close();
 
             foreach (string path in paths)
             {
@@ -149,6 +150,7 @@ namespace LorleVik.Packages
                 if (programFiles == null)
                     continue;
                 string[] installs = programFiles.GetSubKeyNames();
+                programFiles.Close();
                 foreach (string install in installs)
                 {
                     RegistryKey programPath = Registry.LocalMachine.OpenSubKey(path + "\\" + install);
@@ -156,6 +158,7 @@ namespace LorleVik.Packages
                         continue;
 
                     string thirdPartyPath = (string)programPath.GetValue("InstallPath");
+                    programPath.Close();
                     // Installs whose InstallPath value is absent or points to a folder that no
                     // longer exists are skipped; Directory.Exists returns false for null.
                     if (Directory.Exists(thirdPartyPath) == false)
@@ -195,6 +198,7 @@ namespace LorleVik.Packages
             for (int installedVersion = 0; installedVersion < versions.Count; ++installedVersion)
             {
                 VersionEntry installedPackage = versions[installedVersion];
+                bool versionFailed = false;
 
                 // Every compatible plugin is copied into the same install, so one install can
                 // receive several plugins and advance progress more than once.
@@ -213,11 +217,12 @@ namespace LorleVik.Packages
                         // makes the whole call return false and marks the view as failed. Other
                         // installs are still processed.
                         success = true;
+                        versionFailed = true;
                         installedPackage.success = false;
                     }
                     else
                     {
-                        installedPackage.success = true;
+                        installedPackage.success = !versionFailed;
                     }
                     if (view != null)
                     {
@@ -316,12 +321,11 @@ namespace LorleVik.Packages
             {
                 foreach (VersionEntry e in versions)
                 {
-                    // Only the process name is compared, so a running MotionBuilder flags at most
-                    // one entry of this package per process, whichever version it actually is.
-                    if (e.package == PackageName && p.ProcessName == ProcessName)
+                    // Only the process name is compared, so a running MotionBuilder flags every
+                    // entry of this package, once each, whichever version it actually is.
+                    if (e.package == PackageName && p.ProcessName == ProcessName && !openVersions.Contains(e))
                     {
                         openVersions.Add(e);
-                        break;
                     }
                 }
             }

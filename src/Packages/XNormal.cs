@@ -148,6 +148,7 @@ namespace LorleVik.Packages
             // The Wow6432Node key exists only on 64-bit Windows, so its presence is used as the
             // 64-bit OS test.
             bool is64operatingsystem = reg64Root != null;
+            reg64Root?.Close();
 
             foreach (string osString in oss)
             {
@@ -155,6 +156,7 @@ namespace LorleVik.Packages
                 if (root != null)
                 {
                     string[] subkeys = root.GetSubKeyNames();
+                    root.Close();
                     foreach (string subkey in subkeys)
                     {
                         RegistryKey sub = Registry.LocalMachine.OpenSubKey(osString + "\\" + subkey);
@@ -162,6 +164,7 @@ namespace LorleVik.Packages
                         if (sub != null)
                         {
                             string installLocation = (string)sub.GetValue("InstallLocation");
+                            sub.Close();
 
                             // A missing InstallLocation value gives null, and Directory.Exists
                             // returns false for null, so such subkeys are skipped.
@@ -214,6 +217,7 @@ namespace LorleVik.Packages
             for (int i = 0; i < versions.Count; i++)
             {
                 VersionEntry packageUnderTest = versions[i];
+                bool versionFailed = false;
                 foreach (VersionEntry supportedPackage in m_supportedVersions)
                 {
                     if (CheckCompatibleVersion(packageUnderTest, supportedPackage))
@@ -226,11 +230,12 @@ namespace LorleVik.Packages
                         if (!this.Install(packageUnderTest, supportedPackage))
                         {
                             failed = true;
+                            versionFailed = true;
                             packageUnderTest.success = false;
                         }
                         else
                         {
-                            packageUnderTest.success = true;
+                            packageUnderTest.success = !versionFailed;
                         }
 
                         if (view != null)
@@ -329,12 +334,9 @@ namespace LorleVik.Packages
                 {
                     if (entry.package != this.PackageName)
                         continue;
-                    if (instance.ProcessName == this.ProcessName)
+                    if (instance.ProcessName == this.ProcessName && !openVersions.Contains(entry))
                     {
                         openVersions.Add(entry);
-                        // The break stops this process from adding more than one entry, but each
-                        // further xnormal process adds the first XNormal entry again.
-                        break;
                     }
                 }
             }
