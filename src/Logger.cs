@@ -262,7 +262,6 @@ namespace LorleVik
             try
             {
                 string to = SettingsManager.GetSettingsManager().EmailAddress;
-                SettingsManager.GetSettingsManager();
                 SmtpClient client = new SmtpClient("smtp.mail.example", 25);
                 MailAddress fromAddress = new MailAddress(Environment.UserName + "@mail.example", Environment.UserName, System.Text.Encoding.UTF8);
                 MailAddress toAddress = new MailAddress(to);

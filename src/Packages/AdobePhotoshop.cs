@@ -33,8 +33,7 @@ namespace LorleVik.Packages
             RootPath = string.Empty;
             ToolsPath = string.Empty;
 
-            SettingsManager settings = SettingsManager.GetSettingsManager();
-            settings.SetupPaths(this);
+            SettingsManager.GetSettingsManager().SetupPaths(this);
         }
 
         private static string GetVersionText(string versionName, ePlatform platform)

@@ -32,8 +32,7 @@ namespace LorleVik.Packages
             this.RootPath = string.Empty;
             this.ToolsPath = string.Empty;
 
-            SettingsManager settings = SettingsManager.GetSettingsManager();
-            settings.SetupPaths(this);
+            SettingsManager.GetSettingsManager().SetupPaths(this);
         }
 
         private static string GetVersionText(string versionName, ePlatform platform)

@@ -566,8 +566,6 @@ namespace LorleVik.Packages
                 return true;
             }
 
-            StringBuilder toWrite = new StringBuilder();
-
             string userScriptDirectory = Path.Combine(userPrefsDirectory, "scripts");
             if (Directory.Exists(userScriptDirectory))
             {
@@ -801,9 +799,8 @@ namespace LorleVik.Packages
 
             if (existingEnvFile.Length > 0)
             {
-                string renderEngineOnly = existingEnvFile.ToString();
                 // Empty lines are dropped from the rewritten file.
-                string[] splitEnv = renderEngineOnly.Split(new string[] { "\r\n", "\n" }, System.StringSplitOptions.RemoveEmptyEntries);
+                string[] splitEnv = existingEnvFile.ToString().Split(new string[] { "\r\n", "\n" }, System.StringSplitOptions.RemoveEmptyEntries);
 
                 existingEnvFile.Remove(0, existingEnvFile.Length);
                 foreach (string line in splitEnv)
