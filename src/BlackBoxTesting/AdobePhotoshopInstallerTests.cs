@@ -37,17 +37,17 @@ namespace LorleVik.BlackBoxTesting
 
         public void FindInstlledVersions()
         {
-            Packages.AdobePhotoshop sumo = new Packages.AdobePhotoshop();
+            Packages.AdobePhotoshop installer = new Packages.AdobePhotoshop();
             List<VersionEntry> installedVersions = new List<VersionEntry>();
-            sumo.DetectInstalledPackages(ref installedVersions);
+            installer.DetectInstalledPackages(ref installedVersions);
 
             Logger.GetLogger().WriteLog();
         }
 
         public void DetectSupportedVersions()
         {
-            Packages.AdobePhotoshop sumo = new Packages.AdobePhotoshop();
-            sumo.DetectSupportedVersions();
+            Packages.AdobePhotoshop installer = new Packages.AdobePhotoshop();
+            installer.DetectSupportedVersions();
             Logger.GetLogger().WriteLog();
         }
 
@@ -57,13 +57,13 @@ namespace LorleVik.BlackBoxTesting
         /// </summary>
         public void FullInstall()
         {
-            Packages.AdobePhotoshop theRock = new Packages.AdobePhotoshop();
+            Packages.AdobePhotoshop installer = new Packages.AdobePhotoshop();
 
             List<VersionEntry> installedVersions = new List<VersionEntry>();
-            theRock.DetectSupportedVersions();
-            theRock.DetectInstalledPackages(ref installedVersions);
+            installer.DetectSupportedVersions();
+            installer.DetectInstalledPackages(ref installedVersions);
             // Passing null means no second argument is supplied to the install.
-            theRock.InstallContent(installedVersions, null);
+            installer.InstallContent(installedVersions, null);
             Logger.GetLogger().WriteLog();
             // The install record is written after the log for both install and uninstall.
             Logger.GetLogger().WriteInstallIni();
@@ -72,9 +72,9 @@ namespace LorleVik.BlackBoxTesting
 
         private void Uninstall()
         {
-            Packages.AdobePhotoshop theRock = new Packages.AdobePhotoshop();
+            Packages.AdobePhotoshop installer = new Packages.AdobePhotoshop();
 
-            theRock.UninstallContent(null);
+            installer.UninstallContent(null);
             Logger.GetLogger().WriteLog();
             Logger.GetLogger().WriteInstallIni();
         }

@@ -37,17 +37,17 @@ namespace LorleVik.BlackBoxTesting
 
         public void FindInstlledVersions()
         {
-            Packages.AutodeskMax sumo = new Packages.AutodeskMax();
+            Packages.AutodeskMax installer = new Packages.AutodeskMax();
             List<VersionEntry> installedVersions = new List<VersionEntry>();
-            sumo.DetectInstalledPackages(ref installedVersions);
+            installer.DetectInstalledPackages(ref installedVersions);
 
             Logger.GetLogger().WriteLog();
         }
 
         public void DetectSupportedVersions()
         {
-            Packages.AutodeskMax sumo = new Packages.AutodeskMax();
-            sumo.DetectSupportedVersions();
+            Packages.AutodeskMax installer = new Packages.AutodeskMax();
+            installer.DetectSupportedVersions();
             Logger.GetLogger().WriteLog();
         }
 
@@ -57,13 +57,13 @@ namespace LorleVik.BlackBoxTesting
         /// </summary>
         public void FullInstall()
         {
-            Packages.AutodeskMax theRock = new Packages.AutodeskMax();
+            Packages.AutodeskMax installer = new Packages.AutodeskMax();
 
             List<VersionEntry> installedVersions = new List<VersionEntry>();
-            theRock.DetectSupportedVersions();
-            theRock.DetectInstalledPackages(ref installedVersions);
+            installer.DetectSupportedVersions();
+            installer.DetectInstalledPackages(ref installedVersions);
             // Null is passed as the second install argument.
-            theRock.InstallContent(installedVersions, null);
+            installer.InstallContent(installedVersions, null);
             Logger.GetLogger().WriteLog();
             Logger.GetLogger().WriteInstallIni();
         }
@@ -71,11 +71,11 @@ namespace LorleVik.BlackBoxTesting
 
         private void Uninstall()
         {
-            Packages.AutodeskMax theRock = new Packages.AutodeskMax();
+            Packages.AutodeskMax installer = new Packages.AutodeskMax();
 
             // Uninstall runs without first detecting versions, then writes both the log and the
             // install record.
-            theRock.UninstallContent(null);
+            installer.UninstallContent(null);
             Logger.GetLogger().WriteLog();
             Logger.GetLogger().WriteInstallIni();
         }

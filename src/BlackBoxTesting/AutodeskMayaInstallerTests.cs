@@ -37,17 +37,17 @@ namespace LorleVik.BlackBoxTesting
 
         public void FindInstlledVersions()
         {
-            Packages.AutodeskMaya sumo = new Packages.AutodeskMaya();
+            Packages.AutodeskMaya installer = new Packages.AutodeskMaya();
             List<VersionEntry> installedVersions = new List<VersionEntry>();
-            sumo.DetectInstalledPackages(ref installedVersions);
+            installer.DetectInstalledPackages(ref installedVersions);
 
             Logger.GetLogger().WriteLog();
         }
 
         public void DetectSupportedVersions()
         {
-            Packages.AutodeskMaya sumo = new Packages.AutodeskMaya();
-            sumo.DetectSupportedVersions();
+            Packages.AutodeskMaya installer = new Packages.AutodeskMaya();
+            installer.DetectSupportedVersions();
             Logger.GetLogger().WriteLog();
         }
 
@@ -57,13 +57,13 @@ namespace LorleVik.BlackBoxTesting
         /// </summary>
         public void FullInstall()
         {
-            Packages.AutodeskMaya theRock = new Packages.AutodeskMaya();
+            Packages.AutodeskMaya installer = new Packages.AutodeskMaya();
 
             List<VersionEntry> installedVersions = new List<VersionEntry>();
-            theRock.DetectSupportedVersions();
-            theRock.DetectInstalledPackages(ref installedVersions);
+            installer.DetectSupportedVersions();
+            installer.DetectInstalledPackages(ref installedVersions);
             // The second install argument is left null.
-            theRock.InstallContent(installedVersions, null);
+            installer.InstallContent(installedVersions, null);
             Logger.GetLogger().WriteLog();
             Logger.GetLogger().WriteInstallIni();
         }
@@ -71,11 +71,11 @@ namespace LorleVik.BlackBoxTesting
 
         private void Uninstall()
         {
-            Packages.AutodeskMaya theRock = new Packages.AutodeskMaya();
+            Packages.AutodeskMaya installer = new Packages.AutodeskMaya();
 
             // No detection step runs before uninstalling. The log and install record are written
             // afterwards.
-            theRock.UninstallContent(null);
+            installer.UninstallContent(null);
             Logger.GetLogger().WriteLog();
             Logger.GetLogger().WriteInstallIni();
         }
