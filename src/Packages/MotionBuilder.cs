@@ -146,22 +146,22 @@ namespace LorleVik.Packages
 
             foreach (string path in paths)
             {
-                RegistryKey programFiles = Registry.LocalMachine.OpenSubKey(path);
-                if (programFiles == null)
+                RegistryKey productKey = Registry.LocalMachine.OpenSubKey(path);
+                if (productKey == null)
                     continue;
-                string[] installs = programFiles.GetSubKeyNames();
-                programFiles.Close();
+                string[] installs = productKey.GetSubKeyNames();
+                productKey.Close();
                 foreach (string install in installs)
                 {
-                    RegistryKey programPath = Registry.LocalMachine.OpenSubKey(path + "\\" + install);
-                    if (programPath == null)
+                    RegistryKey installKey = Registry.LocalMachine.OpenSubKey(path + "\\" + install);
+                    if (installKey == null)
                         continue;
 
-                    string thirdPartyPath = (string)programPath.GetValue("InstallPath");
-                    programPath.Close();
+                    string installPath = (string)installKey.GetValue("InstallPath");
+                    installKey.Close();
                     // Installs whose InstallPath value is absent or points to a folder that no
                     // longer exists are skipped; Directory.Exists returns false for null.
-                    if (Directory.Exists(thirdPartyPath) == false)
+                    if (Directory.Exists(installPath) == false)
                         continue;
 
                     VersionEntry version = new VersionEntry();
@@ -176,7 +176,7 @@ namespace LorleVik.Packages
                         // as 32-bit only.
                         version.platform = path.IndexOf("Wow6432Node") > 0 ? ePlatform.ePlatform_32bit : ePlatform.ePlatform_64bit;
                     }
-                    version.location = thirdPartyPath;
+                    version.location = installPath;
                     // The registry subkey name is the version, so it must contain the plugin's
                     // version string for CheckCompatibleVersion to match.
                     version.version = install;
@@ -193,11 +193,11 @@ namespace LorleVik.Packages
 
         public bool InstallContent(List<VersionEntry> versions, IInstallView view)
         {
-            bool success = false;
+            bool failed = false;
             Logger.GetLogger().AddLogMessage("InstallContent for package '" + PackageName + "'.");
-            for (int installedVersion = 0; installedVersion < versions.Count; ++installedVersion)
+            for (int versionIndex = 0; versionIndex < versions.Count; ++versionIndex)
             {
-                VersionEntry installedPackage = versions[installedVersion];
+                VersionEntry installedPackage = versions[versionIndex];
                 bool versionFailed = false;
 
                 // Every compatible plugin is copied into the same install, so one install can
@@ -213,10 +213,9 @@ namespace LorleVik.Packages
                     }
                     if (!Copy(installedPackage, supportedPackage))
                     {
-                        // Here "success" actually means that a failure happened: one failed copy
-                        // makes the whole call return false and marks the view as failed. Other
-                        // installs are still processed.
-                        success = true;
+                        // One failed copy makes the whole call return false and marks the view
+                        // as failed. Other installs are still processed.
+                        failed = true;
                         versionFailed = true;
                         installedPackage.success = false;
                     }
@@ -230,7 +229,7 @@ namespace LorleVik.Packages
                     }
                 }
             }
-            if (success)
+            if (failed)
             {
                 if (view != null)
                 {
@@ -245,7 +244,7 @@ namespace LorleVik.Packages
 
         public bool UninstallContent(IInstallView view)
         {
-            bool success = false;
+            bool failed = false;
             if (view != null)
             {
                 view.Failed = false;
@@ -259,7 +258,7 @@ namespace LorleVik.Packages
             if (logFiles == null)
             {
                 Logger.GetLogger().AddLogMessage("Uninstall for package '" + PackageName + "' found no files installed.");
-                success = true;
+                failed = true;
             }
             if (logFiles != null)
             {
@@ -267,7 +266,7 @@ namespace LorleVik.Packages
                 if (files.Length == 0)
                 {
                     Logger.GetLogger().AddLogMessage("Uninstall for package '" + PackageName + "' found no files installed.");
-                    success = true;
+                    failed = true;
                 }
                 foreach (string file in files)
                 {
@@ -275,7 +274,7 @@ namespace LorleVik.Packages
                     // still tries the remaining files.
                     if (!LorleVik.Utilities.FileUtilities.DeleteFile(file, PackageName))
                     {
-                        success = true;
+                        failed = true;
                     }
                 }
             }
@@ -284,7 +283,7 @@ namespace LorleVik.Packages
                 // Progress advances once for the whole package, however many files were deleted.
                 view.IncrementProgress();
             }
-            if (success)
+            if (failed)
             {
                 if (view != null)
                 {
