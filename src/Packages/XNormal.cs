@@ -140,9 +140,9 @@ namespace LorleVik.Packages
         {
             Logger.GetLogger().AddLogMessage("DetectInstalledPackages for package '" + PackageName + "'.");
 
-            List<string> oss = new List<string>();
-            oss.Add(@"SOFTWARE\Example Vendor");
-            oss.Add(@"SOFTWARE\Wow6432Node\Example Vendor");
+            List<string> registryKeyPaths = new List<string>();
+            registryKeyPaths.Add(@"SOFTWARE\Example Vendor");
+            registryKeyPaths.Add(@"SOFTWARE\Wow6432Node\Example Vendor");
 
             RegistryKey reg64Root = Registry.LocalMachine.OpenSubKey(@"Software\Wow6432Node");
             // The Wow6432Node key exists only on 64-bit Windows, so its presence is used as the
@@ -150,16 +150,16 @@ namespace LorleVik.Packages
             bool is64operatingsystem = reg64Root != null;
             reg64Root?.Close();
 
-            foreach (string osString in oss)
+            foreach (string registryKeyPath in registryKeyPaths)
             {
-                RegistryKey root = Registry.LocalMachine.OpenSubKey(osString);
+                RegistryKey root = Registry.LocalMachine.OpenSubKey(registryKeyPath);
                 if (root != null)
                 {
                     string[] subkeys = root.GetSubKeyNames();
                     root.Close();
                     foreach (string subkey in subkeys)
                     {
-                        RegistryKey sub = Registry.LocalMachine.OpenSubKey(osString + "\\" + subkey);
+                        RegistryKey sub = Registry.LocalMachine.OpenSubKey(registryKeyPath + "\\" + subkey);
 
                         if (sub != null)
                         {
@@ -216,26 +216,26 @@ namespace LorleVik.Packages
 
             for (int i = 0; i < versions.Count; i++)
             {
-                VersionEntry packageUnderTest = versions[i];
+                VersionEntry installedPackage = versions[i];
                 bool versionFailed = false;
                 foreach (VersionEntry supportedPackage in m_supportedVersions)
                 {
-                    if (CheckCompatibleVersion(packageUnderTest, supportedPackage))
+                    if (CheckCompatibleVersion(installedPackage, supportedPackage))
                     {
                         if (view != null)
                         {
-                            view.SetPackage(packageUnderTest.package + "." + packageUnderTest.version + "." + packageUnderTest.platform.ToString().Split('_')[1]);
+                            view.SetPackage(installedPackage.package + "." + installedPackage.version + "." + installedPackage.platform.ToString().Split('_')[1]);
                         }
 
-                        if (!this.Install(packageUnderTest, supportedPackage))
+                        if (!this.Install(installedPackage, supportedPackage))
                         {
                             failed = true;
                             versionFailed = true;
-                            packageUnderTest.success = false;
+                            installedPackage.success = false;
                         }
                         else
                         {
-                            packageUnderTest.success = !versionFailed;
+                            installedPackage.success = !versionFailed;
                         }
 
                         if (view != null)
@@ -272,15 +272,15 @@ namespace LorleVik.Packages
             {
                 // The list is copied into an array because DeleteFile removes entries from this
                 // same list while the loop runs.
-                string[] cert = installedFiles.ToArray();
-                if (cert.Length == 0)
+                string[] fileList = installedFiles.ToArray();
+                if (fileList.Length == 0)
                 {
                     Logger.GetLogger().AddLogMessage("Uninstall for package '" + PackageName + "' found no files installed.");
                     // Having a record for the package with nothing in it counts as a failed
                     // uninstall. Having no record at all (null) counts as success.
                     failed = true;
                 }
-                foreach (var item in cert)
+                foreach (var item in fileList)
                 {
                     if (!FileUtilities.DeleteFile(item, this.PackageName))
                     {
