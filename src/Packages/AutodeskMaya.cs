@@ -130,21 +130,21 @@ namespace LorleVik.Packages
             Logger.GetLogger().AddLogMessage("DetectInstalledPackages for package '" + PackageName + "'.");
             int startCount = versions.Count;
 
-            List<string>stringKeys = new List<string>();
+            List<string>registryKeyPaths = new List<string>();
 
             // support 32bit and 64bit registry
-            stringKeys.Add("Software\\Autodesk\\Maya");
-            stringKeys.Add("Software\\Wow6432Node\\Autodesk\\Maya");
+            registryKeyPaths.Add("Software\\Autodesk\\Maya");
+            registryKeyPaths.Add("Software\\Wow6432Node\\Autodesk\\Maya");
 
-            RegistryKey stringKeyWow     = Registry.LocalMachine.OpenSubKey("Software\\Wow6432Node");
+            RegistryKey wowRoot       = Registry.LocalMachine.OpenSubKey("Software\\Wow6432Node");
             // Without a Wow6432Node key the machine is taken as 32-bit only, so every install is
             // reported 32-bit.
-            bool       supportsDifPaths  = (stringKeyWow != null);
-            stringKeyWow?.Close();
+            bool       is64OSPlatform = (wowRoot != null);
+            wowRoot?.Close();
 
-            foreach(string stringKey in stringKeys)
+            foreach(string registryKeyPath in registryKeyPaths)
             {
-                RegistryKey productKey = Registry.LocalMachine.OpenSubKey(stringKey);
+                RegistryKey productKey = Registry.LocalMachine.OpenSubKey(registryKeyPath);
                 if (productKey == null)
                 {
                     continue;
@@ -154,7 +154,7 @@ namespace LorleVik.Packages
                 productKey.Close();
                 foreach(string version in versionList)
                 {
-                    RegistryKey installKey = Registry.LocalMachine.OpenSubKey(stringKey + "\\" + version + "\\Setup\\InstallPath");
+                    RegistryKey installKey = Registry.LocalMachine.OpenSubKey(registryKeyPath + "\\" + version + "\\Setup\\InstallPath");
                     if (installKey == null)
                     {
                         continue;
@@ -168,7 +168,7 @@ namespace LorleVik.Packages
                     }
 
                     VersionEntry entry = new VersionEntry();
-                    if (!supportsDifPaths)
+                    if (!is64OSPlatform)
                     {
                         entry.platform = ePlatform.ePlatform_32bit;
                     }
@@ -176,7 +176,7 @@ namespace LorleVik.Packages
                     {
                         // Keys read through Wow6432Node are the 32-bit installs; the plain key
                         // holds the native 64-bit ones.
-                        entry.platform = (stringKey.IndexOf("Wow6432Node") > 0) ? ePlatform.ePlatform_32bit : ePlatform.ePlatform_64bit;
+                        entry.platform = (registryKeyPath.IndexOf("Wow6432Node") > 0) ? ePlatform.ePlatform_32bit : ePlatform.ePlatform_64bit;
                     }
                     entry.location = location;
                     entry.version = version;
@@ -640,7 +640,7 @@ namespace LorleVik.Packages
                 Directory.CreateDirectory(destination);
             }
 
-            bool failed = true;
+            bool success = true;
             string[] files = Directory.GetFiles(source);
 
             foreach(string fileName in files)
@@ -648,7 +648,7 @@ namespace LorleVik.Packages
                 bool status = FileUtilities.CopyFile(fileName, destination, PackageName);
                 if (status == false)
                 {
-                    failed = false;
+                    success = false;
                 }
             }
 
@@ -659,11 +659,11 @@ namespace LorleVik.Packages
                 bool status = CopyCineboxDirectory(directory, Path.Combine(destination, Path.GetFileName(directory)));
                 if (status == false)
                 {
-                    failed = false;
+                    success = false;
                 }
             }
 
-            return failed;
+            return success;
         }
 
         /// <summary>
@@ -676,8 +676,8 @@ namespace LorleVik.Packages
             string key = "%TECHARTTOOLS%";
             string key2 = "$TECHARTTOOLS$";
 
-            string cinema4D_tools = Path.Combine(ToolsPath, "CryMayaTools");
-            if (!Directory.Exists(cinema4D_tools))
+            string mayaToolsDirectory = Path.Combine(ToolsPath, "CryMayaTools");
+            if (!Directory.Exists(mayaToolsDirectory))
             {
                 return true;
             }
@@ -696,7 +696,7 @@ namespace LorleVik.Packages
                 Directory.CreateDirectory(userPrefsDirectory);
             }
 
-            string userSetupContent = Path.Combine(cinema4D_tools, "userSetup.mel");
+            string userSetupContent = Path.Combine(mayaToolsDirectory, "userSetup.mel");
             if (!File.Exists(userSetupContent))
             {
                 return false;
